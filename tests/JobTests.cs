@@ -189,7 +189,7 @@ public class JobTests : Session
         if (how == "logout") Game.instance.Logout();
         if (how == "quit") typeof(Game).GetMethod("OnApplicationQuit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Game.instance, null);
         if (how == "death") player.Damage(new HitData { m_hitType = HitData.HitType.EnemyHit, m_damage = 200f });
-        if (how == "shutdown") UnityEngine.Object.Destroy(Plugin);
+        if (how == "shutdown") UnityEngine.Object.Destroy(PluginObject);
         var deck = DeckSpot(ship) + Vector3.up * .1f;
         if (how == "unload") UnityEngine.Object.Destroy(ship.gameObject);
         Frames(.2f);

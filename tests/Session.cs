@@ -29,7 +29,7 @@ public abstract class Session : IDisposable
     public void Dispose() { foreach (var c in spawned) UnityEngine.Object.Destroy(c.gameObject); }
 
     protected static string Output => output.ToString();
-    protected static GameObject Plugin => bepinex;
+    protected static GameObject PluginObject => bepinex;
     protected T Spawned<T>(T component) where T : Component { spawned.Add(component); return component; }
     protected Ship Ship(string prefab = "VikingShip", float x = 0f) => Spawned(Prefabs.SpawnShip(prefab, new Vector3(x, 0f, 0f)));
     protected static Vector3 DeckSpot(Ship ship, float z = 1.5f) => ship.transform.TransformPoint(new Vector3(.5f, Prefabs.Deck, z));

@@ -151,7 +151,7 @@ public class HitData
 
 public class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
 }
 
 public class ItemDrop
