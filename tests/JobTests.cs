@@ -67,9 +67,7 @@ public class JobTests : Session
     [Fact] // 4
     public void ClimbUpWithTheNativeClip()
     {
-        var ship = Ship();
-        var player = Lookout(DeckSpot(ship));
-        Time.Step(.05f);
+        var (ship, player) = Board();
         Mast(ship).Interact(player, false, false);
         Frames(1f);
         Assert.Equal("Crow's nest\nClimbing...", Basket(ship).GetHoverText());
@@ -111,9 +109,7 @@ public class JobTests : Session
     [Fact] // 6
     public void AnotherLookoutHoldsTheNestUntilTheLeaseLapses()
     {
-        var ship = Ship();
-        var player = Lookout(DeckSpot(ship));
-        Time.Step(.05f);
+        var (ship, player) = Board();
         var other = Lookout(Stand(ship), false);
         Zdo(other).SetOwner(2L);
         var zdo = Zdo(ship);
@@ -150,10 +146,8 @@ public class JobTests : Session
     [Fact] // 6
     public void NoReplyFromAForeignOwner()
     {
-        var ship = Ship();
-        var player = Lookout(DeckSpot(ship));
+        var (ship, player) = Board();
         Zdo(ship).SetOwner(2L);
-        Time.Step(.05f);
         Mast(ship).Interact(player, false, false);
         Assert.EndsWith("Waiting for ship...", Mast(ship).GetHoverText());
         Frames(5.5f);
@@ -201,14 +195,11 @@ public class JobTests : Session
     [Fact] // 9
     public void ArmsGripTheRimAndComeBack()
     {
-        var ship = Ship();
-        var player = Lookout(DeckSpot(ship));
+        var (ship, player) = Board();
         var hands = new[] { "Left", "Right" }.Select(side =>
             player.transform.Find($"Visual/Armature/Hips/Spine/Spine1/Spine2/{side}Shoulder/{side}Arm/{side}ForeArm/{side}Hand")).ToArray();
         var before = hands.Select(h => player.transform.InverseTransformPoint(h.position)).ToArray();
-        Time.Step(.05f);
-        Mast(ship).Interact(player, false, false);
-        Until(() => Basket(ship).GetHoverText().Contains("Climb down"));
+        ClimbUp(ship, player);
         Frames(.2f);
         var nest = ship.GetComponent<Nest>();
         AssertNear(nest.RimTarget(true), hands[0].position, .1f);

@@ -45,13 +45,23 @@ public abstract class Session : IDisposable
         for (int frame = 0; frame < 1000 && !done(); frame++) Time.Step(.05f);
         Assert.True(done());
     }
-    protected (Ship, Player) Climb()
+    // A Longship with the local player on its deck near the mast, after the ship's first frame.
+    protected (Ship, Player) Board()
     {
         var ship = Ship();
         var player = Lookout(DeckSpot(ship));
         Time.Step(.05f);
+        return (ship, player);
+    }
+    protected static void ClimbUp(Ship ship, Player player)
+    {
         Mast(ship).Interact(player, false, false);
         Until(() => Basket(ship).GetHoverText().Contains("Climb down"));
+    }
+    protected (Ship, Player) Climb()
+    {
+        var (ship, player) = Board();
+        ClimbUp(ship, player);
         return (ship, player);
     }
     protected static void AssertNear(Vector3 expected, Vector3 actual, float tolerance = .01f) =>
