@@ -1,6 +1,5 @@
 using HarmonyLib;
 using System.Reflection;
-using System.Reflection.Emit;
 using UnityEngine;
 
 namespace CrowsNest
