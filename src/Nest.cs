@@ -136,7 +136,7 @@ namespace CrowsNest
             if(p.GetAttachPoint()!=attach){StopTravel(p);ReleasePose(p);RestoreShipSolids();ReleaseLocal(token);active=null;return;} // already landed or externally detached
             if(!Valid||p.IsDead()||p.IsTeleporting()){Detach(p,!Valid?"ship unavailable":p.IsDead()?"player dead":"teleport");return;}
             if(Time.time-lastPulse>=2f){lastPulse=Time.time;view.InvokeRPC(Pulse,localId,token);}
-            if(Time.time-attachedAt>4f&&(!Occupied||!Match(localId,token))){var z=view.GetZDO();Plugin.Log.LogWarning("Reservation invalid: owner="+z.GetOwner()+" user="+z.GetZDOID(UserKey)+" token="+z.GetInt(TokenKey,0)+" remaining="+((z.GetLong(LeaseKey,0L)-Now)/10000000.0).ToString("F3")+"s pulseAge="+(Time.time-lastPulse).ToString("F3")+"s");Detach(p,"reservation invalid");Say(p,"Lookout reservation ended; returned to deck.");}
+            if(Time.time-attachedAt>4f&&(!Occupied||!Match(localId,token))){var z=view.GetZDO();Plugin.Log.LogWarning("Reservation invalid: owner="+z.GetOwner()+" user="+z.GetZDOID(UserKey)+" token="+z.GetInt(TokenKey,0)+" remaining="+TimeSpan.FromTicks(z.GetLong(LeaseKey,0L)-Now).TotalSeconds.ToString("F3")+"s pulseAge="+(Time.time-lastPulse).ToString("F3")+"s");Detach(p,"reservation invalid");Say(p,"Lookout reservation ended; returned to deck.");}
         }
 
         void EnsurePose(Player p) { if(!p||!IsOccupant(p))return;var rim=p.GetComponent<RimPose>();if(!rim)rim=p.gameObject.AddComponent<RimPose>();rim.Owner=this;var clip=p.GetComponent<ClimbAnimation>();if(!clip)clip=p.gameObject.AddComponent<ClimbAnimation>();clip.Owner=this; }
@@ -175,7 +175,7 @@ namespace CrowsNest
         {
             down=false;elapsed=0;if(!IsOccupant(p))return false;ZNetView z=p.GetComponent<ZNetView>();if(!z||!z.IsValid())return false;
             int state=z.GetZDO().GetInt(ClimbKey,0);if(state!=1&&state!=2)return false;down=state==2;
-            elapsed=Mathf.Max(0f,(float)((Now-z.GetZDO().GetLong(ClimbTimeKey,Now))/10000000.0));return true;
+            elapsed=Mathf.Max(0f,(float)TimeSpan.FromTicks(Now-z.GetZDO().GetLong(ClimbTimeKey,Now)).TotalSeconds);return true;
         }
 
         void BuildRoute()
