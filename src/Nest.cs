@@ -24,7 +24,7 @@ namespace CrowsNest
         Vector3[] route; float routeLength,travelStarted,travelDuration; int travel; Quaternion deckRotation; Collider riderCollider;
         string detachReason;
 
-        internal static bool Supported(Ship s) { var z=s.GetComponent<ZNetView>(); if(!z||!z.IsValid())return false; int p=z.GetZDO().GetPrefab(); return p==StringExtensionMethods.GetStableHashCode("VikingShip")||p==StringExtensionMethods.GetStableHashCode("VikingShip_Ashlands"); }
+        internal static bool Supported(Ship s) { var z=s.GetComponent<ZNetView>(); if(!z||!z.IsValid())return false; int prefab=z.GetZDO().GetPrefab(); return prefab==StringExtensionMethods.GetStableHashCode("VikingShip")||prefab==StringExtensionMethods.GetStableHashCode("VikingShip_Ashlands"); }
         internal static Nest ForMast(Chair c) { var n=c.GetComponentInParent<Nest>(); return n&&n.ready&&n.mast==c?n:null; }
         internal static Nest LocalRider(Player p) { return p&&p==Player.m_localPlayer&&active&&p.GetAttachPoint()==active.attach?active:null; }
         internal static void LeaveLocal() { Player p=Player.m_localPlayer; var n=LocalRider(p); if(n)n.Detach(p,"logout/plugin shutdown"); if(pending){pending.ReleaseLocal(pending.token);pending=null;} }
@@ -61,7 +61,7 @@ namespace CrowsNest
         static long Now { get { return ZNet.instance?ZNet.instance.GetTime().Ticks:0L; } }
         bool Valid { get { return ready&&view&&view.IsValid(); } }
         bool Occupied { get { return Valid&&view.GetZDO().GetZDOID(UserKey)!=ZDOID.None&&LeaseRules.Live(view.GetZDO().GetLong(LeaseKey,0L),Now); } }
-        bool Match(ZDOID id,int n) { return view.GetZDO().GetZDOID(UserKey)==id&&view.GetZDO().GetInt(TokenKey,0)==n; }
+        bool Match(ZDOID id,int requestToken) { return view.GetZDO().GetZDOID(UserKey)==id&&view.GetZDO().GetInt(TokenKey,0)==requestToken; }
         Player Authenticate(long sender,ZDOID id) { if(!ZNetScene.instance)return null;var o=ZNetScene.instance.FindInstance(id);if(!o)return null;var z=o.GetComponent<ZNetView>();if(!z||!z.IsValid()||z.GetZDO().GetOwner()!=sender)return null;return o.GetComponent<Player>(); }
         bool NearDeck(Player p,float distance) { return p&&!p.IsDead()&&!p.IsTeleporting()&&Vector3.Distance(p.transform.position,ship.transform.TransformPoint(deckPoint))<=distance; }
         bool CanEnter(Player p) { return Valid&&p&&p==Player.m_localPlayer&&!p.IsAttached()&&!p.IsEncumbered()&&p.GetDoodadController()==null&&NearDeck(p,3f)&&p.GetStandingOnShip()==ship; }
@@ -85,47 +85,47 @@ namespace CrowsNest
             requestedAt=Time.time;pending=this;view.InvokeRPC(Request,localId,token);
         }
 
-        void OnRequest(long sender,ZDOID id,int n)
+        void OnRequest(long sender,ZDOID id,int requestToken)
         {
             if(!Valid||!view.IsOwner())return;Player p=Authenticate(sender,id);
-            bool allowed=n!=0&&NearDeck(p,4f)&&!p.IsAttached()&&(!Occupied||Match(id,n));
-            if(allowed){var z=view.GetZDO();z.Set(UserKey,id);z.Set(TokenKey,n);z.Set(LeaseKey,LeaseRules.Renew(Now));}
-            view.InvokeRPC(sender,Reply,n,allowed);
+            bool allowed=requestToken!=0&&NearDeck(p,4f)&&!p.IsAttached()&&(!Occupied||Match(id,requestToken));
+            if(allowed){var z=view.GetZDO();z.Set(UserKey,id);z.Set(TokenKey,requestToken);z.Set(LeaseKey,LeaseRules.Renew(Now));}
+            view.InvokeRPC(sender,Reply,requestToken,allowed);
         }
-        void OnReply(long sender,int n,bool allowed)
+        void OnReply(long sender,int requestToken,bool allowed)
         {
             if(!Valid||sender!=view.GetZDO().GetOwner())return;
-            if(pending!=this||n!=token){if(allowed)ReleaseLocal(n);return;}
+            if(pending!=this||requestToken!=token){if(allowed)ReleaseLocal(requestToken);return;}
             pending=null;Player p=Player.m_localPlayer;if(!allowed){Say(p,"Crow's nest is occupied or unavailable.");return;}
-            if(!CanEnter(p)){ReleaseLocal(n);return;}
-            var clip=p.GetComponent<ClimbAnimation>();if(!clip)clip=p.gameObject.AddComponent<ClimbAnimation>();clip.Owner=this;
-            if(!clip.Prepare()){ReleaseLocal(n);Say(p,"Climbing animation unavailable; see BepInEx log.");return;}
+            if(!CanEnter(p)){ReleaseLocal(requestToken);return;}
+            var climb=p.GetComponent<ClimbAnimation>();if(!climb)climb=p.gameObject.AddComponent<ClimbAnimation>();climb.Owner=this;
+            if(!climb.Prepare()){ReleaseLocal(requestToken);Say(p,"Climbing animation unavailable; see BepInEx log.");return;}
             active=this;attachedAt=lastPulse=Time.time;
             try
             {
                 BuildRoute();StartTravel(p,1);Native.BeginTransfer(p);
                 p.AttachStart(attach,root,true,false,true,"attach_mast",attach.InverseTransformPoint(ship.transform.TransformPoint(returnLocal)),null);
-                if(p.GetAttachPoint()!=attach){StopTravel(p);active=null;ReleaseLocal(n);return;}
+                if(p.GetAttachPoint()!=attach){StopTravel(p);active=null;ReleaseLocal(requestToken);return;}
                 IgnoreShipSolids(p);
                 EnsurePose(p);
                 Say(p,"Crow's nest: look down at the basket and Use to climb down.");Plugin.Log.LogInfo("Lookout attached: "+localId);
             }
             catch
             {
-                if(p&&p.GetAttachPoint()==attach)p.AttachStop();StopTravel(p);RestoreShipSolids();active=null;ReleaseLocal(n);throw;
+                if(p&&p.GetAttachPoint()==attach)p.AttachStop();StopTravel(p);RestoreShipSolids();active=null;ReleaseLocal(requestToken);throw;
             }
         }
-        void OnPulse(long sender,ZDOID id,int n)
+        void OnPulse(long sender,ZDOID id,int requestToken)
         {
-            if(!Valid||!view.IsOwner()||!Match(id,n))return;
+            if(!Valid||!view.IsOwner()||!Match(id,requestToken))return;
             Player p=Authenticate(sender,id);if(p&&!p.IsDead()&&InClimbCorridor(p))view.GetZDO().Set(LeaseKey,LeaseRules.Renew(Now));
         }
-        void OnRelease(long sender,ZDOID id,int n)
+        void OnRelease(long sender,ZDOID id,int requestToken)
         {
-            if(!Valid||!view.IsOwner()||!Match(id,n)||!Authenticate(sender,id))return;
+            if(!Valid||!view.IsOwner()||!Match(id,requestToken)||!Authenticate(sender,id))return;
             view.GetZDO().Set(UserKey,ZDOID.None);view.GetZDO().Set(LeaseKey,0L);view.GetZDO().Set(TokenKey,0);
         }
-        void ReleaseLocal(int n) { if(view&&view.IsValid()&&localId!=ZDOID.None)view.InvokeRPC(Release,localId,n); }
+        void ReleaseLocal(int requestToken) { if(view&&view.IsValid()&&localId!=ZDOID.None)view.InvokeRPC(Release,localId,requestToken); }
 
         void Update()
         {
@@ -139,7 +139,7 @@ namespace CrowsNest
             if(Time.time-attachedAt>4f&&(!Occupied||!Match(localId,token))){var z=view.GetZDO();Plugin.Log.LogWarning("Reservation invalid: owner="+z.GetOwner()+" user="+z.GetZDOID(UserKey)+" token="+z.GetInt(TokenKey,0)+" remaining="+TimeSpan.FromTicks(z.GetLong(LeaseKey,0L)-Now).TotalSeconds.ToString("F3")+"s pulseAge="+(Time.time-lastPulse).ToString("F3")+"s");Detach(p,"reservation invalid");Say(p,"Lookout reservation ended; returned to deck.");}
         }
 
-        void EnsurePose(Player p) { if(!p||!IsOccupant(p))return;var rim=p.GetComponent<RimPose>();if(!rim)rim=p.gameObject.AddComponent<RimPose>();rim.Owner=this;var clip=p.GetComponent<ClimbAnimation>();if(!clip)clip=p.gameObject.AddComponent<ClimbAnimation>();clip.Owner=this; }
+        void EnsurePose(Player p) { if(!p||!IsOccupant(p))return;var rim=p.GetComponent<RimPose>();if(!rim)rim=p.gameObject.AddComponent<RimPose>();rim.Owner=this;var climb=p.GetComponent<ClimbAnimation>();if(!climb)climb=p.gameObject.AddComponent<ClimbAnimation>();climb.Owner=this; }
         internal bool CanPose(Player p) { if(!IsOccupant(p)||Vector3.Distance(p.transform.position,root.transform.TransformPoint(Stand))>.65f)return false;var z=p.GetComponent<ZNetView>();return z&&z.IsValid()&&z.GetZDO().GetInt(ClimbKey,0)==0; }
         bool IsOccupant(Player p)
         {
@@ -193,9 +193,9 @@ namespace CrowsNest
         internal void Advance(Player p)
         {
             if(travel==0||route==null)return;
-            float p01=ClimbRules.Progress(Time.time-travelStarted,travelDuration);
-            PositionOnRoute(ClimbRules.RouteFraction(p01,travel==2));
-            if(p01<1f)return;
+            float progress=ClimbRules.Progress(Time.time-travelStarted,travelDuration);
+            PositionOnRoute(ClimbRules.RouteFraction(progress,travel==2));
+            if(progress<1f)return;
             bool down=travel==2;StopTravel(p);
             if(down)Detach(p,"completed climb down");
             else {attach.localPosition=Stand;attach.localRotation=Quaternion.identity;Plugin.Log.LogInfo("Lookout reached basket.");}
@@ -216,10 +216,10 @@ namespace CrowsNest
                 d-=l;
             }
         }
-        internal void RequestDescent(Player p) { if(LocalRider(p)!=this||travel!=0)return;var clip=p.GetComponent<ClimbAnimation>();if(!clip||!clip.Prepare()){Say(p,"Climb animation unavailable; returning safely to deck.");Detach(p,"descent animation unavailable");return;}StartTravel(p,2); }
+        internal void RequestDescent(Player p) { if(LocalRider(p)!=this||travel!=0)return;var climb=p.GetComponent<ClimbAnimation>();if(!climb||!climb.Prepare()){Say(p,"Climb animation unavailable; returning safely to deck.");Detach(p,"descent animation unavailable");return;}StartTravel(p,2); }
         void StopTravel(Player p)
         {
-            travel=0;if(p){var z=p.GetComponent<ZNetView>();if(z&&z.IsValid()&&z.IsOwner())z.GetZDO().Set(ClimbKey,0);var clip=p.GetComponent<ClimbAnimation>();if(clip)clip.Stop();}
+            travel=0;if(p){var z=p.GetComponent<ZNetView>();if(z&&z.IsValid()&&z.IsOwner())z.GetZDO().Set(ClimbKey,0);var climb=p.GetComponent<ClimbAnimation>();if(climb)climb.Stop();}
         }
         static void ReleasePose(Player p) { var rim=p.GetComponent<RimPose>();if(rim)rim.Release();Native.ReleaseMastAnimation(p); }
 

@@ -53,7 +53,7 @@ public sealed class RimPose : MonoBehaviour
     private void Apply(Arm a, bool isLeft)
     {
         if (a == null || !a.Upper || !a.Lower || !a.Hand) return;
-        a.U = a.Upper.localRotation; a.L = a.Lower.localRotation; a.H = a.Hand.localRotation; a.Saved = true;
+        a.UpperRotation = a.Upper.localRotation; a.LowerRotation = a.Lower.localRotation; a.HandRotation = a.Hand.localRotation; a.Saved = true;
         var handRotation = a.Hand.rotation;
         var grip = Vector3.zero;
         if (a.Middle && a.Index && a.Pinky)
@@ -104,14 +104,14 @@ public sealed class RimPose : MonoBehaviour
     private sealed class Arm
     {
         internal Transform Upper, Lower, Hand, Middle, Index, Pinky;
-        internal Quaternion U, L, H;
+        internal Quaternion UpperRotation, LowerRotation, HandRotation;
         internal bool Saved;
         internal void Restore()
         {
             if (!Saved) return;
-            if (Upper) Upper.localRotation = U;
-            if (Lower) Lower.localRotation = L;
-            if (Hand) Hand.localRotation = H;
+            if (Upper) Upper.localRotation = UpperRotation;
+            if (Lower) Lower.localRotation = LowerRotation;
+            if (Hand) Hand.localRotation = HandRotation;
             Saved = false;
         }
     }

@@ -81,7 +81,7 @@ namespace CrowsNest
   private void Update()
   {
    RestoreOffset();
-   if(!Owner||!Owner.ClimbState(player,out bool downward,out float progress)){Stop();return;}
+   if(!Owner||!Owner.ClimbState(player,out bool downward,out float elapsed)){Stop();return;}
    if(!Prepare())return;
    if(animator.runtimeAnimatorController!=temporary)
    {
@@ -89,7 +89,7 @@ namespace CrowsNest
     animator.applyRootMotion=false;
     animator.runtimeAnimatorController=temporary;
    }
-   float normalized=Mathf.Repeat(progress/Mathf.Max(.1f,clip.length),1f);
+   float normalized=Mathf.Repeat(elapsed/Mathf.Max(.1f,clip.length),1f);
    animator.Play(state,0,downward?1-normalized:normalized);
   }
   private void LateUpdate()

@@ -6,7 +6,7 @@ namespace CrowsNest
 {
  internal static class Native
  {
-  private static readonly FieldInfo detach=AccessTools.Field(typeof(Player),"m_detachOffset");
+  private static readonly FieldInfo detachOffset=AccessTools.Field(typeof(Player),"m_detachOffset");
   private static Player transferring;
   private static float transferUntil;
   private static readonly FieldInfo altitude=AccessTools.Field(typeof(Character),"m_maxAirAltitude");
@@ -19,9 +19,9 @@ namespace CrowsNest
   private static readonly System.Action<Character> resetGround=(System.Action<Character>)System.Delegate.CreateDelegate(typeof(System.Action<Character>),AccessTools.Method(typeof(Character),"ResetGroundContact"));
   internal static void Validate()
   {
-   if(detach==null||detach.FieldType!=typeof(Vector3)||altitude==null||altitude.FieldType!=typeof(float)||lastTouch==null||lastCollider==null||lastBody==null||fallTimer==null||animationSync==null||syncAnimator==null)throw new System.MissingFieldException("Player attachment API changed");
+   if(detachOffset==null||detachOffset.FieldType!=typeof(Vector3)||altitude==null||altitude.FieldType!=typeof(float)||lastTouch==null||lastCollider==null||lastBody==null||fallTimer==null||animationSync==null||syncAnimator==null)throw new System.MissingFieldException("Player attachment API changed");
   }
-  internal static void SetExit(Player p,Vector3 offset){detach.SetValue(p,offset);}
+  internal static void SetExit(Player p,Vector3 offset){detachOffset.SetValue(p,offset);}
   internal static void BeginTransfer(Player p)
   {
    transferring=p;
@@ -45,16 +45,16 @@ namespace CrowsNest
   {
    Transform target=p.GetAttachPoint();
    if(!target)return;
-   Rigidbody player=p.GetComponent<Rigidbody>();
+   Rigidbody body=p.GetComponent<Rigidbody>();
    Rigidbody moving=target.GetComponentInParent<Rigidbody>();
-   if(player)
+   if(body)
    {
-    player.position=target.position;
-    player.rotation=target.rotation;
-    if(!player.isKinematic)
+    body.position=target.position;
+    body.rotation=target.rotation;
+    if(!body.isKinematic)
     {
-     player.linearVelocity=moving?moving.GetPointVelocity(target.position):Vector3.zero;
-     player.angularVelocity=Vector3.zero;
+     body.linearVelocity=moving?moving.GetPointVelocity(target.position):Vector3.zero;
+     body.angularVelocity=Vector3.zero;
     }
    }
    ClearGround(p);
