@@ -85,7 +85,7 @@ public sealed class RimPose : MonoBehaviour
             upperLength + lowerLength - .001f);
         offset.Normalize();
         target = shoulder + offset * length;
-        var hint = Vector3.ProjectOnPlane(Owner.ElbowHint(isLeft) - shoulder, offset); var bend = hint.normalized;
+        var bend = Vector3.ProjectOnPlane(Owner.ElbowHint(isLeft) - shoulder, offset).normalized;
         if (bend.sqrMagnitude < .1f) bend = Vector3.ProjectOnPlane(-Owner.RimUp, offset).normalized;
         // Circle-circle intersection.
         var along = (upperLength * upperLength - lowerLength * lowerLength + length * length) / (2f * length);
