@@ -6,11 +6,11 @@ using Xunit;
 
 namespace CrowsNest.Tests;
 
-public class JobTests : Session
+public class NestTests : Session
 {
     const string UserKey = "tordeno.cn.user", TokenKey = "tordeno.cn.token", LeaseKey = "tordeno.cn.lease";
 
-    [Fact] // 1
+    [Fact]
     public void PluginStartsWithArtworkAndPatches()
     {
         Assert.Contains("Loaded approved C geometry: 2 parts.", StartLog);
@@ -18,7 +18,7 @@ public class JobTests : Session
         Assert.Contains(AccessTools.Method(typeof(Ship), "Start"), Harmony.GetAllPatchedMethods());
     }
 
-    [Fact] // 2
+    [Fact]
     public void NestOnLongshipAndDrakkarOnly()
     {
         var longship = Ship();
@@ -40,7 +40,7 @@ public class JobTests : Session
         Assert.False(longship.transform.Find("CN_PatchedNest"));
     }
 
-    [Fact] // 2
+    [Fact]
     public void ShipWithoutOnboardTriggerStaysVanilla()
     {
         var ship = Ship();
@@ -52,7 +52,7 @@ public class JobTests : Session
         Assert.EndsWith("Hold", Mast(ship).GetHoverText());
     }
 
-    [Fact] // 3
+    [Fact]
     public void HoverTexts()
     {
         var ship = Ship();
@@ -64,7 +64,7 @@ public class JobTests : Session
         Assert.Equal("Crow's nest", Basket(ship).GetHoverText());
     }
 
-    [Fact] // 4
+    [Fact]
     public void ClimbUpWithTheNativeClip()
     {
         var (ship, player) = Board();
@@ -79,7 +79,7 @@ public class JobTests : Session
         Assert.Equal(Zdo(player).m_uid, Zdo(ship).GetZDOID(UserKey));
     }
 
-    [Fact] // 4
+    [Fact]
     public void UseFromTooFarDoesNotClimb()
     {
         var ship = Ship();
@@ -91,7 +91,7 @@ public class JobTests : Session
         Assert.Equal(ZDOID.None, Zdo(ship).GetZDOID(UserKey));
     }
 
-    [Fact] // 5
+    [Fact]
     public void ClimbDownToTheDeckSpot()
     {
         var (ship, player) = Climb();
@@ -106,7 +106,7 @@ public class JobTests : Session
         Assert.Contains("Lookout returned to deck", Output);
     }
 
-    [Fact] // 6
+    [Fact]
     public void AnotherLookoutHoldsTheNestUntilTheLeaseLapses()
     {
         var (ship, player) = Board();
@@ -129,7 +129,7 @@ public class JobTests : Session
         Assert.EndsWith("Climb to crow's nest", Mast(ship).GetHoverText());
     }
 
-    [Fact] // 6
+    [Fact]
     public void PulsesKeepTheLeaseUntilAnotherUserTakesIt()
     {
         var (ship, player) = Climb();
@@ -143,7 +143,7 @@ public class JobTests : Session
         AssertNear(DeckSpot(ship) + Vector3.up * .1f, player.transform.position);
     }
 
-    [Fact] // 6
+    [Fact]
     public void NoReplyFromAForeignOwner()
     {
         var (ship, player) = Board();
@@ -155,7 +155,7 @@ public class JobTests : Session
         Assert.EndsWith("Climb to crow's nest", Mast(ship).GetHoverText());
     }
 
-    [Fact] // 7
+    [Fact]
     public void HeldStillAndSafeInTheBasket()
     {
         var (ship, player) = Climb();
@@ -174,7 +174,7 @@ public class JobTests : Session
         AssertNear(at + new Vector3(5f, 0f, 0f), player.transform.position);
     }
 
-    [Theory] // 8
+    [Theory]
     [InlineData("logout"), InlineData("quit"), InlineData("death"), InlineData("shutdown"), InlineData("unload")]
     public void LeavingReturnsTheLookoutAndReleasesTheNest(string how)
     {
@@ -192,7 +192,7 @@ public class JobTests : Session
         Assert.Equal(ZDOID.None, zdo.GetZDOID(UserKey));
     }
 
-    [Fact] // 9
+    [Fact]
     public void ArmsGripTheRimAndComeBack()
     {
         var (ship, player) = Board();
